@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 
 namespace zenbetec.bridge
@@ -27,7 +29,22 @@ namespace zenbetec.bridge
         void* hThread = null;
         int closed = 0;
         object tLock;
+        Socket pipe;
 
+        /// <summary>
+        /// Links fe to the back end, whose control port on this machine is port.
+        /// </summary>
+        public CmnetBridge(ImnetFrontEnd fe, int port)
+        {
+            frontEnd = fe;
+            tLock = new object();
+            inData = (sbyte*)NativeMemory.AllocZeroed(1024);
+            outOne = (sbyte*)NativeMemory.AllocZeroed(16);
+            outTwo = (sbyte*)NativeMemory.AllocZeroed(16);
+            outThree = (sbyte*)NativeMemory.AllocZeroed(16);
+            pipe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            pipe.Connect(IPAddress.Loopback, port);
+        }
 
         void ja()
         {
@@ -48,6 +65,14 @@ namespace zenbetec.bridge
             logln(dbg, val, false);
         }
 
+        /// <summary>
+        /// Writes dbg, a space and val, in hexadecimal when hex is set, as one line to standard error.
+        /// </summary>
+        public void logln(sbyte* dbg, int val, [MarshalAs(UnmanagedType.U1)] bool hex)
+        {
+            Console.Error.WriteLine(new string(dbg) + " " + (hex ? val.ToString("x") : val.ToString()));
+        }
+
         public void get(int p, int ch, int flags)
         {
             sbyte* buf=nextOutputData();
@@ -62,6 +87,19 @@ namespace zenbetec.bridge
                 buf[7] = (sbyte)flags;
             }
             pipeWrite(buf, 16);
+        }
+
+        public void set(int p, int ch, int val, int flags)
+        {
+            sbyte* buf = nextOutputData();
+            int pos = writeHeader(buf, 1, ch, p, flags);
+            if (pos != 0) pos = writeIntValue(buf, val, pos);
+            pipeWrite(buf, pos);
+        }
+
+        void pipeWrite(sbyte* data, int len)
+        {
+            if (data != null) pipe.Send(new ReadOnlySpan<byte>(data, len));
         }
 
         sbyte* nextOutputData()
