@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace zenbetec.bridge
 {
@@ -44,6 +45,30 @@ namespace zenbetec.bridge
             outThree = (sbyte*)NativeMemory.AllocZeroed(16);
             pipe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             pipe.Connect(IPAddress.Loopback, port);
+            new Thread(readPipe) { IsBackground = true }.Start();
+        }
+
+        /// <summary>
+        /// Hands each answer from the back end on to the front end, until the pipe fails.
+        /// </summary>
+        void readPipe()
+        {
+            try
+            {
+                for (;;)
+                {
+                    int len = pipe.Receive(new Span<byte>(inData, 1023));
+                    inData[len] = 0;
+                    int ch = (byte)inData[5];
+                    int p = (byte)inData[6];
+                    if (p == 4) readLinks(inData, 12, false);
+                    else if (inData[4] == 1) setInt(p, ch, readInt(inData, 12, 4), inData[7]);
+                    else if (inData[4] == 2) setString(p, ch, inData + 12, inData[7]);
+                }
+            }
+            catch (SocketException)
+            {
+            }
         }
 
         void ja()
