@@ -78,8 +78,10 @@ namespace zenbetec.bridge
             closed = 1;
             char* tmp = exeDir;
             if (tmp != null) Module1.iy(tmp);
+            exeDir = null;
             tmp = appRegistryPath;
             if (tmp != null) Module1.iy(tmp);
+            appRegistryPath = null;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
