@@ -66,7 +66,7 @@ namespace zenbetec.bridge
         }
 
         /// <summary>
-        /// An answer of len value bytes after the 8-byte header, with cmd and the big-endian size set.
+        /// An answer of len value bytes after the 8-byte header and the big-endian size field, with cmd set.
         /// </summary>
         static byte[] message(int cmd, int size, int len)
         {
