@@ -145,21 +145,21 @@ namespace zenbetec.bridge
         }
 
 
-        void setString(int A_0, int A_1, sbyte* A_2, int A_3) {
+        void setString(int p, int ch, sbyte* str, int flags) {
             System.Threading.Monitor.Enter(tLock);
             try
             {
-                if (closed == 0) frontEnd.set(A_0, A_1, new string(A_2), A_3);
+                if (closed == 0) frontEnd.set(p, ch, new string(str), flags);
             }
             finally
             {
                 System.Threading.Monitor.Exit(tLock);
             }
         }
-        void setString(int A_0, int A_1, char* A_2, int A_3){
+        void setString(int p, int ch, char* str, int flags){
             System.Threading.Monitor.Enter(tLock);
             try {
-                if (closed == 0) frontEnd.set(A_0, A_1, new string(A_2), A_3);
+                if (closed == 0) frontEnd.set(p, ch, new string(str), flags);
             }
             finally
             {
@@ -278,13 +278,13 @@ namespace zenbetec.bridge
             return value;
         }
 
-        void setInt(int A_0, int A_1, int A_2, int A_3)
+        void setInt(int p, int ch, int val, int flags)
         {
             System.Threading.Monitor.Enter(tLock);
             try
             {
                 // Every front-end call takes tLock and is dropped once ja has set closed.
-                if (closed == 0) frontEnd.set(A_0, A_1, A_2, A_3);
+                if (closed == 0) frontEnd.set(p, ch, val, flags);
             }
             finally
             {
@@ -295,9 +295,9 @@ namespace zenbetec.bridge
 
         //interface
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0) ja();
+            if (disposing) ja();
         }
 
         public void Dispose()
