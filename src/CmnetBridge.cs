@@ -71,16 +71,16 @@ namespace zenbetec.bridge
             }
         }
 
-        void ja()
+        void close()
         {
             // closed is set before the paths are released, so any later setInt or setString call
             // no longer reaches the front end.
             closed = 1;
             char* tmp = exeDir;
-            if (tmp != null) Module1.iy(tmp);
+            if (tmp != null) NativeString.free(tmp);
             exeDir = null;
             tmp = appRegistryPath;
-            if (tmp != null) Module1.iy(tmp);
+            if (tmp != null) NativeString.free(tmp);
             appRegistryPath = null;
         }
 
@@ -283,7 +283,7 @@ namespace zenbetec.bridge
             System.Threading.Monitor.Enter(tLock);
             try
             {
-                // Every front-end call takes tLock and is dropped once ja has set closed.
+                // Every front-end call takes tLock and is dropped once close has set closed.
                 if (closed == 0) frontEnd.set(p, ch, val, flags);
             }
             finally
@@ -297,7 +297,7 @@ namespace zenbetec.bridge
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (disposing) ja();
+            if (disposing) close();
         }
 
         public void Dispose()

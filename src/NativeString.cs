@@ -3,12 +3,12 @@ using System.Runtime.InteropServices;
 
 namespace zenbetec.bridge
 {
-    static unsafe class Module1
+    static unsafe class NativeString
     {
         /// <summary>
         /// Frees a native string allocated with Marshal.AllocHGlobal.
         /// </summary>
-        public static void iy(char* str)
+        public static void free(char* str)
         {
             Marshal.FreeHGlobal((IntPtr)str);
         }
