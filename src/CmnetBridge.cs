@@ -76,11 +76,9 @@ namespace zenbetec.bridge
             // closed is set before the paths are released, so any later setInt or setString call
             // no longer reaches the front end.
             closed = 1;
-            char* tmp = exeDir;
-            if (tmp != null) NativeString.free(tmp);
+            if (exeDir != null) NativeString.free(exeDir);
             exeDir = null;
-            tmp = appRegistryPath;
-            if (tmp != null) NativeString.free(tmp);
+            if (appRegistryPath != null) NativeString.free(appRegistryPath);
             appRegistryPath = null;
         }
 
@@ -146,24 +144,24 @@ namespace zenbetec.bridge
 
 
         void setString(int p, int ch, sbyte* str, int flags) {
-            System.Threading.Monitor.Enter(tLock);
+            Monitor.Enter(tLock);
             try
             {
                 if (closed == 0) frontEnd.set(p, ch, new string(str), flags);
             }
             finally
             {
-                System.Threading.Monitor.Exit(tLock);
+                Monitor.Exit(tLock);
             }
         }
         void setString(int p, int ch, char* str, int flags){
-            System.Threading.Monitor.Enter(tLock);
+            Monitor.Enter(tLock);
             try {
                 if (closed == 0) frontEnd.set(p, ch, new string(str), flags);
             }
             finally
             {
-                System.Threading.Monitor.Exit(tLock);
+                Monitor.Exit(tLock);
             }
         }
 
@@ -203,11 +201,10 @@ namespace zenbetec.bridge
                     do
                     {
                         int i = 0;
-                        int start = cur;
                         {
-                            int cnt2 = start;
+                            int cnt2 = cur;
                             int sh = 24;
-                            for (; cnt2 < start + 4; cnt2++)
+                            for (; cnt2 < cur + 4; cnt2++)
                             {
                                 i = i | (byte)data[cnt2] << sh;
                                 sh = sh - 8;
@@ -280,7 +277,7 @@ namespace zenbetec.bridge
 
         void setInt(int p, int ch, int val, int flags)
         {
-            System.Threading.Monitor.Enter(tLock);
+            Monitor.Enter(tLock);
             try
             {
                 // Every front-end call takes tLock and is dropped once close has set closed.
@@ -288,7 +285,7 @@ namespace zenbetec.bridge
             }
             finally
             {
-                System.Threading.Monitor.Exit(tLock);
+                Monitor.Exit(tLock);
             }
         }
 
