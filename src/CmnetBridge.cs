@@ -264,12 +264,12 @@ namespace zenbetec.bridge
             int value = 0;
             {
                 int pos = start;
-                int sh;
-                int length = numBytes - 1;
-                for (sh = numBytes + start; pos < sh; pos++)
+                int end;
+                int byteShift = numBytes - 1;
+                for (end = numBytes + start; pos < end; pos++)
                 {
-                    value = value | (byte)data[pos] << length * 8;
-                    length--;
+                    value = value | (byte)data[pos] << byteShift * 8;
+                    byteShift--;
                 }
             }
             return value;
