@@ -170,17 +170,17 @@ namespace zenbetec.bridge
             // The two bytes just before at hold the block length, big-endian. For example, 0x00
             // 0x18 gives 24, which is three 8-byte entries.
             int cnt = at - 2;
-            int tmp = 0;
+            int blockLen = 0;
             {
                 int cnt2 = cnt;
                 int sh = 8;
                 for (; cnt2 < cnt + 2; cnt2++)
                 {
-                    tmp = tmp | (byte)data[cnt2] << sh;
+                    blockLen = blockLen | (byte)data[cnt2] << sh;
                     sh = sh - 8;
                 }
             }
-            int nLinks = tmp / 8;
+            int nLinks = blockLen / 8;
             if (nLinks == 0)
             {
                 // The front end gets -1 for an empty link list. Otherwise a 0 marker comes before
@@ -245,14 +245,14 @@ namespace zenbetec.bridge
             return all;
         }
 
-        int writeHeader(sbyte* data, int cmd, int ch, int prop, int reserved)
+        int writeHeader(sbyte* data, int cmd, int ch, int prop, int flags)
         {
             // Returns the offset just past the 8-byte header, or 0 when there is no buffer.
             if (data == null) return 0;
             data[4] = (sbyte)cmd;
             data[5] = (sbyte)ch;
             data[6] = (sbyte)prop;
-            data[7] = (sbyte)reserved;
+            data[7] = (sbyte)flags;
             return 8;
         }
 
