@@ -144,24 +144,24 @@ namespace zenbetec.bridge
 
 
         void setString(int p, int ch, sbyte* str, int flags) {
-            Monitor.Enter(tLock);
+            System.Threading.Monitor.Enter(tLock);
             try
             {
                 if (closed == 0) frontEnd.set(p, ch, new string(str), flags);
             }
             finally
             {
-                Monitor.Exit(tLock);
+                System.Threading.Monitor.Exit(tLock);
             }
         }
         void setString(int p, int ch, char* str, int flags){
-            Monitor.Enter(tLock);
+            System.Threading.Monitor.Enter(tLock);
             try {
                 if (closed == 0) frontEnd.set(p, ch, new string(str), flags);
             }
             finally
             {
-                Monitor.Exit(tLock);
+                System.Threading.Monitor.Exit(tLock);
             }
         }
 
@@ -277,7 +277,7 @@ namespace zenbetec.bridge
 
         void setInt(int p, int ch, int val, int flags)
         {
-            Monitor.Enter(tLock);
+            System.Threading.Monitor.Enter(tLock);
             try
             {
                 // Every front-end call takes tLock and is dropped once close has set closed.
@@ -285,7 +285,7 @@ namespace zenbetec.bridge
             }
             finally
             {
-                Monitor.Exit(tLock);
+                System.Threading.Monitor.Exit(tLock);
             }
         }
 
